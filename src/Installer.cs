@@ -1,33 +1,152 @@
 using System.Diagnostics;
-using Avalonia;
 
 namespace NLauncher.Installer;
 
-internal sealed class Program
+/// <summary>
+/// Installs or updates the launcher: the signed release payload names the archive's hash, the
+/// archive is checked against it before anything is extracted, and the desktop integration written
+/// here is what <see cref="Uninstaller"/> removes.
+/// </summary>
+public sealed class LauncherInstaller
 {
-   public static bool UninstallMode { get; private set; }
-   public static bool QuietMode { get; private set; }
+   private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\NLauncher";
+   private const string MimeType = "application/x-npack";
 
-   [STAThread]
-   public static void Main(string[] args)
+   private readonly HttpClient httpClient;
+
+   public LauncherInstaller(HttpClient httpClient)
    {
-      UninstallMode = args.Contains("--uninstall");
-      QuietMode = args.Contains("--quiet");
-
-      // A windowless uninstall needs both flags; any other combination starts the UI.
-      if (UninstallMode && QuietMode)
-      {
-         Uninstaller.RunSilent();
-         return;
-      }
-
-      BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+      this.httpClient = httpClient;
    }
 
-   public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
-                                                            .UsePlatformDetect()
-                                                            .WithInterFont()
-                                                            .LogToTrace();
+   /// <summary>
+   /// Returns false when a ticked optional component failed; any failure of the launcher itself
+   /// throws.
+   /// </summary>
+   public async Task<bool> InstallAsync(InstallChannel channel, string installPath, bool jsIntelliSense, bool glfw,
+                                        IProgress<(string step, double progress)> progress)
+   {
+      progress.Report((InstallerLocalization.Get("installer.verifying"), 0.0));
+      var archiveHash = await new ReleaseVerifier(httpClient).GetVerifiedArchiveHashAsync(channel);
+      return await InstallVerifiedAsync(archiveHash, channel, installPath, jsIntelliSense, glfw, progress);
+   }
+
+   /// <summary>The install after the signature check, given the archive hash that it verified.</summary>
+   public async Task<bool> InstallVerifiedAsync(string archiveHash, InstallChannel channel, string installPath,
+                                                bool jsIntelliSense, bool glfw,
+                                                IProgress<(string step, double progress)> progress)
+   {
+      var archivePath = Path.GetTempFileName();
+      try
+      {
+         var url = InstallConstants.GetBaseDownloadUrl(channel) + "/" + InstallConstants.GetDownloadFileName();
+         progress.Report((InstallerLocalization.Get("installer.downloading"), 0.05));
+         await OptionalComponentsInstaller.DownloadFileAsync(httpClient, url, archivePath,
+            p => progress.Report((InstallerLocalization.Get("installer.downloading"), 0.05 + p * 0.6)));
+
+         // Nothing is extracted until the archive matches the signed hash.
+         await ReleaseVerifier.VerifyFileHashAsync(archivePath, archiveHash);
+
+         progress.Report((InstallerLocalization.Get("installer.extracting"), 0.7));
+         Directory.CreateDirectory(installPath);
+         await OptionalComponentsInstaller.ExtractArchiveAsync(archivePath, installPath);
+      }
+      finally
+      {
+         File.Delete(archivePath);
+      }
+
+      var executablePath = Path.Combine(installPath, InstallConstants.ExecutableName);
+      if (File.Exists(executablePath))
+      {
+         await OptionalComponentsInstaller.SetExecutableAsync(executablePath);
+      }
+
+      progress.Report((InstallerLocalization.Get("installer.desktop_integration"), 0.9));
+      AddDesktopIntegration(installPath, executablePath);
+      progress.Report((InstallerLocalization.Get("installer.install_complete"), 1.0));
+
+      var componentsInstalled = true;
+      if (jsIntelliSense)
+      {
+         componentsInstalled &= await OptionalComponentsInstaller.InstallJsIntelliSenseAsync(progress);
+      }
+      if (glfw)
+      {
+         componentsInstalled &= await OptionalComponentsInstaller.InstallGlfwAsync(progress);
+      }
+      return componentsInstalled;
+   }
+
+   private static void AddDesktopIntegration(string installPath, string executablePath)
+   {
+      if (OperatingSystem.IsWindows())
+      {
+         using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstallKey))
+         {
+            key.SetValue("DisplayName", "NLauncher");
+            key.SetValue("InstallLocation", installPath);
+            key.SetValue("UninstallString", $"\"{Path.Combine(installPath, InstallConstants.GetInstallerExeName())}\" --uninstall");
+            key.SetValue("QuietUninstallString", $"\"{Path.Combine(installPath, InstallConstants.GetInstallerExeName())}\" --uninstall --quiet");
+         }
+
+         using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\.npack"))
+         {
+            key.SetValue("", "NLauncher.npack");
+         }
+
+         using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\NLauncher.npack\shell\open\command"))
+         {
+            key.SetValue("", $"\"{executablePath}\" \"%1\"");
+         }
+
+         CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "NLauncher.lnk"), executablePath);
+         CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "NLauncher.lnk"), executablePath);
+      }
+      else if (OperatingSystem.IsLinux())
+      {
+         var home = Environment.GetEnvironmentVariable("HOME") ?? "";
+
+         var applicationsPath = Path.Combine(home, ".local", "share", "applications");
+         Directory.CreateDirectory(applicationsPath);
+         File.WriteAllText(Path.Combine(applicationsPath, "nlauncher.desktop"), $"""
+[Desktop Entry]
+Type=Application
+Name=NLauncher
+Exec="{executablePath}" %f
+Terminal=false
+Categories=Game;
+MimeType={MimeType};
+
+""".ReplaceLineEndings("\n"));
+
+         var mimePackagesPath = Path.Combine(home, ".local", "share", "mime", "packages");
+         Directory.CreateDirectory(mimePackagesPath);
+         File.WriteAllText(Path.Combine(mimePackagesPath, "nlauncher.xml"), $"""
+<?xml version="1.0" encoding="UTF-8"?>
+<mime-info xmlns="http://www.freedesktop.org/standards/shared-mime-info">
+  <mime-type type="{MimeType}">
+    <comment>NLauncher package</comment>
+    <glob pattern="*.npack"/>
+  </mime-type>
+</mime-info>
+
+""".ReplaceLineEndings("\n"));
+
+         Uninstaller.UpdateMimeDatabase(home);
+      }
+   }
+
+   [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+   private static void CreateShortcut(string shortcutPath, string targetPath)
+   {
+      Directory.CreateDirectory(Path.GetDirectoryName(shortcutPath)!);
+      dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", throwOnError: true)!)!;
+      dynamic shortcut = shell.CreateShortcut(shortcutPath);
+      shortcut.TargetPath = targetPath;
+      shortcut.WorkingDirectory = Path.GetDirectoryName(targetPath);
+      shortcut.Save();
+   }
 }
 
 public static class Uninstaller
@@ -108,22 +227,27 @@ public static class Uninstaller
          var mimeFile = Path.Combine(home, ".local", "share", "mime", "packages", "nlauncher.xml");
          TryDelete(mimeFile);
 
-         try
+         UpdateMimeDatabase(home);
+      }
+   }
+
+   internal static void UpdateMimeDatabase(string home)
+   {
+      try
+      {
+         var psi = new ProcessStartInfo
          {
-            var psi = new ProcessStartInfo
-            {
-               FileName = "update-mime-database",
-               Arguments = Path.Combine(home, ".local", "share", "mime"),
-               UseShellExecute = false,
-               CreateNoWindow = true
-            };
-            // Refreshes the user MIME cache after its package file is removed, waiting at most 5
-            // seconds; a missing tool is ignored.
-            Process.Start(psi)?.WaitForExit(5000);
-         }
-         catch
-         {
-         }
+            FileName = "update-mime-database",
+            Arguments = Path.Combine(home, ".local", "share", "mime"),
+            UseShellExecute = false,
+            CreateNoWindow = true
+         };
+         // Refreshes the user MIME cache after its package file is added or removed, waiting at
+         // most 5 seconds; a missing tool is ignored.
+         Process.Start(psi)?.WaitForExit(5000);
+      }
+      catch
+      {
       }
    }
 

@@ -72,25 +72,7 @@ namespace NLauncher.Installer
 
                     string extractedDirName = $"node-v{NodeVersion}-{platform}";
 
-                    if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    {
-                        System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, installPath, overwriteFiles: true);
-                    }
-                    else
-                    {
-                        var tarInfo = new ProcessStartInfo
-                        {
-                            FileName = "tar",
-                            ArgumentList = { "-xzf", archivePath, "-C", installPath },
-                            UseShellExecute = false,
-                            CreateNoWindow = true
-                        };
-                        using (var tarProcess = Process.Start(tarInfo))
-                        {
-                            if (tarProcess != null)
-                                await tarProcess.WaitForExitAsync();
-                        }
-                    }
+                    await ExtractArchiveAsync(archivePath, installPath);
 
                     var extractedDir = Path.Combine(installPath, extractedDirName);
                     if (Directory.Exists(extractedDir))
@@ -203,7 +185,7 @@ namespace NLauncher.Installer
             return $"linux-{arch}";
         }
 
-        private static async Task DownloadFileAsync(HttpClient client, string url, string targetPath, Action<double> onProgress)
+        internal static async Task DownloadFileAsync(HttpClient client, string url, string targetPath, Action<double> onProgress)
         {
             using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
@@ -226,7 +208,7 @@ namespace NLauncher.Installer
             }
         }
 
-        private static async Task SetExecutableAsync(string filePath)
+        internal static async Task SetExecutableAsync(string filePath)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 return;
@@ -251,6 +233,30 @@ namespace NLauncher.Installer
                 {
                     if (process != null)
                         await process.WaitForExitAsync();
+                }
+            }
+        }
+
+        /// <summary>Extracts a zip on Windows and a tar.gz elsewhere into the given folder.</summary>
+        internal static async Task ExtractArchiveAsync(string archivePath, string installPath)
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, installPath, overwriteFiles: true);
+            }
+            else
+            {
+                var tarInfo = new ProcessStartInfo
+                {
+                    FileName = "tar",
+                    ArgumentList = { "-xzf", archivePath, "-C", installPath },
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                };
+                using (var tarProcess = Process.Start(tarInfo))
+                {
+                    if (tarProcess != null)
+                        await tarProcess.WaitForExitAsync();
                 }
             }
         }

@@ -22,10 +22,18 @@ public class Program
         {
             if (arg.Equals("--uninstall", StringComparison.OrdinalIgnoreCase))
                 UninstallMode = true;
-            else if (arg.Equals("--silent", StringComparison.OrdinalIgnoreCase))
+            else if (arg.Equals("--silent", StringComparison.OrdinalIgnoreCase)
+                     || arg.Equals("--quiet", StringComparison.OrdinalIgnoreCase))
                 SilentMode = true;
             else if (arg.Equals("--canary", StringComparison.OrdinalIgnoreCase))
                 Channel = InstallChannel.Canary;
+        }
+
+        // A windowless uninstall needs both flags; any other combination starts the UI.
+        if (UninstallMode && SilentMode)
+        {
+            Uninstaller.RunSilent();
+            return;
         }
 
         BuildAvaloniaApp()
