@@ -87,7 +87,6 @@ public sealed class LauncherInstaller
             key.SetValue("DisplayName", "NLauncher");
             key.SetValue("InstallLocation", installPath);
             key.SetValue("UninstallString", $"\"{Path.Combine(installPath, InstallConstants.GetInstallerExeName())}\" --uninstall");
-            key.SetValue("QuietUninstallString", $"\"{Path.Combine(installPath, InstallConstants.GetInstallerExeName())}\" --uninstall --quiet");
          }
 
          using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\.npack"))
