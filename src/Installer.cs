@@ -280,10 +280,13 @@ public static class Uninstaller
          // Batch files expand %NAME%, so each % is doubled to stay literal; for example C:\a%b
          // becomes C:\a%%b.
          var batchInstallPath = installPath.Replace("%", "%%");
+         // The file is UTF-8, so chcp 65001 makes cmd read the lines after it, and with them
+         // non-ASCII letters in the path, as UTF-8 rather than in the OEM code page.
          // The script waits 2 seconds so this process can exit and release files in the install
          // folder before rmdir, then deletes itself through %~f0.
          var batchContent = $"""
 @echo off
+chcp 65001 >nul
 timeout /t 2 /nobreak >nul
 rmdir /s /q "{batchInstallPath}"
 del "%~f0"

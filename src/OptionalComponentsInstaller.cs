@@ -116,7 +116,11 @@ namespace NLauncher.Installer
                     using (var npmProcess = Process.Start(npmCommand))
                     {
                         if (npmProcess != null)
+                        {
                             await npmProcess.WaitForExitAsync();
+                            if (npmProcess.ExitCode != 0)
+                                throw new Exception($"npm exited with code {npmProcess.ExitCode}");
+                        }
 
                         progress.Report(("JS IntelliSense installed!", 1.0));
                         return true;

@@ -122,7 +122,16 @@ public class InstallTests
                       "install", "typescript@5.3.3", "--prefix", nodePath],
                      File.ReadAllLines(Path.Combine(nodePath, "arguments")));
 
+        // An npm that fails, and then no Node.js archive at all, each end as a failed component.
+        File.WriteAllText(Path.Combine(bin, "node"), "#!/bin/sh\nexit 1\n");
+        Serve(nodeUrl, TarGz(source));
+        await AssertJsIntelliSenseFails(hash);
         File.Delete(ServedFile(nodeUrl));
+        await AssertJsIntelliSenseFails(hash);
+    }
+
+    private static async Task AssertJsIntelliSenseFails(string hash)
+    {
         var progress = new ProgressRecorder();
         Assert.False(await InstallVerified(hash, jsIntelliSense: true, progress: progress));
         Assert.Equal(-1, progress.Reports[^1].progress);
