@@ -73,7 +73,7 @@ namespace NLauncher.Installer
             try
             {
                 using ECDsa verifier = ECDsa.Create();
-                verifier.ImportSubjectPublicKeyInfo(Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEVz/9O/nCcuVaq3JMyM8bBbtLTzkw7iPv9LQ9mEzdPfYkrfy7d6ztxE6o2aXbwzkfh8d1A0A1mN6Z5TkF0QeT7Q=="), out _);
+                verifier.ImportSubjectPublicKeyInfo(Convert.FromBase64String(InstallConstants.UpdateSigningPublicKey), out _);
                 return verifier.VerifyData(Encoding.UTF8.GetBytes(payload), Convert.FromBase64String(signatureBase64), HashAlgorithmName.SHA256);
             }
             catch (FormatException)
