@@ -28,6 +28,15 @@ public static class TestSupport
     public static string DesktopEntry(string home) => Path.Combine(home, ".local", "share", "applications", "nlauncher.desktop");
     public static string MimePackage(string home) => Path.Combine(home, ".local", "share", "mime", "packages", "nlauncher.xml");
 
+    public static void CreateEmptyFiles(params string[] files)
+    {
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "");
+        }
+    }
+
     public static void Click(Window window, string buttonName)
         => window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

@@ -14,11 +14,7 @@ public class UninstallTests
     {
         var home = Directory.CreateTempSubdirectory("nlauncher-home-").FullName;
         var installPath = Path.Combine(home, ".local", "share", "NLauncher");
-        foreach (var file in new[] { Path.Combine(installPath, InstallConstants.ExecutableName), DesktopEntry(home), MimePackage(home) })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            File.WriteAllText(file, "");
-        }
+        CreateEmptyFiles(Path.Combine(installPath, InstallConstants.ExecutableName), DesktopEntry(home), MimePackage(home));
 
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, InstallConstants.GetInstallerExeName()))
         {

@@ -41,8 +41,7 @@ public class WindowTests
     {
         var home = NewHome();
         var installPath = Path.Combine(home, ".local", "share", "NLauncher");
-        Directory.CreateDirectory(installPath);
-        File.WriteAllText(Path.Combine(installPath, InstallConstants.ExecutableName), "");
+        CreateEmptyFiles(Path.Combine(installPath, InstallConstants.ExecutableName));
         InstallerLocalization.SetLanguage("en_us");
 
         var window = new InstallerWindow();
@@ -94,11 +93,7 @@ public class WindowTests
     public void UninstallWindowRemovesTheDesktopFilesAndSaysSo()
     {
         var home = NewHome();
-        foreach (var file in new[] { DesktopEntry(home), MimePackage(home) })
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            File.WriteAllText(file, "");
-        }
+        CreateEmptyFiles(DesktopEntry(home), MimePackage(home));
 
         // The window's 2 s exit timer dies with this test's dispatcher, so it can't end the run.
         var window = new UninstallWindow();
